@@ -1,0 +1,8 @@
+namespace Xamarin.InsightsCore.States
+{
+	internal enum CompressionMode
+	{
+		Compress,
+		Decompress
+	}
+}

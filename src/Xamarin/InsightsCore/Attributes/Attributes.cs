@@ -1,0 +1,21 @@
+using System;
+using Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes;
+
+namespace Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes
+{
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+    class JsonIgnore : Attribute
+    {
+    }
+
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+	class JsonFieldType : Attribute
+    {
+		public Insights.CollectionTypes IgnoredType;
+
+		public JsonFieldType(Insights.CollectionTypes collectionType)
+		{
+			IgnoredType = collectionType;
+		}
+    }
+}
