@@ -1,5 +1,5 @@
 using Xamarin.InsightsCore.Json;
-using Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes;
+using Xamarin.InsightsCore.Attributes;
 
 namespace Xamarin.InsightsCore
 {

@@ -15,7 +15,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
 using System.Globalization;
-using Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes;
+using Xamarin.InsightsCore.Attributes;
 
 namespace Xamarin.InsightsCore
 {
@@ -43,7 +43,7 @@ namespace Xamarin.InsightsCore
 		/// string rather than "null". Dictionaries are tested before enumerables because every
 		/// IDictionary is also IEnumerable.
 		/// </summary>
-		public static string Serialize(object obj, uint maxRecursion = 0, JsonOptions options = JsonOptions.None)
+		public static string Serialize(this object obj, uint maxRecursion = 0, JsonOptions options = JsonOptions.None)
 		{
 			var recurse = maxRecursion == 0 ? uint.MaxValue : maxRecursion;
 			// Preallocates room for one million characters so large reports need fewer buffer
@@ -249,7 +249,7 @@ namespace Xamarin.InsightsCore
                 // Device.DisabledCollectionTypes drops the property, which lets whole data
                 // categories be switched off. The lookup is skipped when nothing is disabled.
                 var ignoreField = false;
-                if (Device.DisabledCollectionTypes != CollectionTypes.None)
+                if (Device.DisabledCollectionTypes != Insights.CollectionTypes.None)
                 {
                     var jsonFieldAttr = prop.GetCustomAttributes(true).OfType<JsonFieldType>();
                     foreach (var fieldType in jsonFieldAttr)
@@ -315,7 +315,7 @@ namespace Xamarin.InsightsCore
 				if (ignore)
 					continue;
 
-				if (Device.DisabledCollectionTypes != CollectionTypes.None)
+				if (Device.DisabledCollectionTypes != Insights.CollectionTypes.None)
 				{
 					var jsonFieldAttr = field.GetCustomAttributes(true).OfType<JsonFieldType>();
 					bool ignoreField = false;

@@ -1,5 +1,5 @@
 using System.Xml.Serialization;
-using Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes;
+using Xamarin.InsightsCore.Attributes;
 
 namespace Xamarin.InsightsCore.Json
 {

@@ -1,7 +1,7 @@
 using System;
-using Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes;
+using Xamarin.InsightsCore.Attributes;
 
-namespace Xamarin.InsightsCore.Xamarin.InsightsCore.Attributes
+namespace Xamarin.InsightsCore.Attributes
 {
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
     class JsonIgnore : Attribute
