@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.InsightsCore.States;
 using System.Text.RegularExpressions;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore
 {
@@ -78,6 +79,9 @@ namespace Xamarin.InsightsCore
 
 		// API key; used in dynamic URI
 		string apiKey;
+
+		// The server's base address; the environment variable INSIGHTS_API_HOST points it elsewhere.
+		static readonly string apiHost = Environment.GetEnvironmentVariable("INSIGHTS_API_HOST") ?? Strings.ApiHost;
 
 
 		/// <summary>
@@ -174,7 +178,7 @@ namespace Xamarin.InsightsCore
 			)
 				return;
 
-			string endpoint = $"https://telemetry.example/api/collected?apikey={apiKey}";
+			string endpoint = $"{apiHost}/collected?apikey={apiKey}";
 
 			webPoster.WebPostString(
 				endpoint, data, WebPosterCompression.GZip);
@@ -194,7 +198,7 @@ namespace Xamarin.InsightsCore
 			while (
 				(olderJournalFileName = JournalManager.GetOldestJournalFilenameFromConfigDirectory(this.apiKey)) != null)
 			{
-				if (olderJournalFileName.JournalName != skipJournalFilename)
+				if (System.IO.Path.GetFileName(olderJournalFileName.JournalName) != skipJournalFilename)
 				{
 					if (!this.networkAvailability.IsActive)
 						return false;
@@ -218,7 +222,7 @@ namespace Xamarin.InsightsCore
 		/// <param name="upstreamedData">Upstreamed data.</param>
 		private CommunicationResult AttemptCommunication(Journal upstreamedData)
 		{
-			this.networkAvailability.TestCommunication("https://telemetry.example/api");
+			this.networkAvailability.TestCommunication(apiHost);
 
 			if (
 				!this.networkAvailability.IsActive

@@ -534,7 +534,7 @@ namespace Xamarin.InsightsCore
 
         public Stream GetCompressedStream(Stream stream, CompressionMode compressionMode)
         {
-            throw new NotImplementedException("GZipStream is not supported on this platform");
+            return CompressionHandler.GetCompressedStream(stream, compressionMode);
         }
         public IWebPoster CreateWebPoster ()
         {

@@ -61,8 +61,8 @@ namespace Xamarin.InsightsCore
 
 			var submitTask = Submit(request, json, compressionType);
 			submitTask.Wait();
-			var response = submitTask.Result;
-			Device.PlatformServices.LogDebug("response headers: " + response.Headers);
+			using (var response = submitTask.Result)
+				Device.PlatformServices.LogDebug("response headers: " + response.Headers);
 		}
 
 		public IDictionary<string, string> TestPing(string host)
@@ -78,12 +78,14 @@ namespace Xamarin.InsightsCore
 				request.Method = "GET";
 				var submitTask = Submit(request, "", WebPosterCompression.None);
 				submitTask.Wait();
-				var response = submitTask.Result;
 				var ret = new Dictionary<string, string>();
-				var headers = response.Headers;
-				foreach (var key in headers.AllKeys)
+				using (var response = submitTask.Result)
 				{
-					ret[key] = headers[key];
+					var headers = response.Headers;
+					foreach (var key in headers.AllKeys)
+					{
+						ret[key] = headers[key];
+					}
 				}
 				return ret;
 			}

@@ -20,7 +20,7 @@ namespace Xamarin.InsightsCore.Resources
         public const string PingRequestDeviceInfoReply = "X-Request-DeviceInfo";
 
         public const string ExceptionLogCat = "X-Exception-LogCat";
-        public const string ApiHost = "https://telemetry-api.example/api";
+        public const string ApiHost = "https://telemetry.example/api";
 
         public const WebPosterCompression CompressionType = WebPosterCompression.GZip;
 
