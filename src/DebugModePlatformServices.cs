@@ -45,7 +45,7 @@ namespace Xamarin.InsightsCore
 
 		public bool IsBackgrounded ()
 		{
-			throw new NotImplementedException ();
+			return false;
 		}
 
         public IExceptionProcessor GetExceptionProcessor() 
@@ -70,12 +70,12 @@ namespace Xamarin.InsightsCore
 
 		public Stream GetFileWriteStreamBlocking (string id)
 		{
-			throw new NotImplementedException ();
+			return Stream.Null;
 		}
 
 		public string[] GetDirectoryListing ()
 		{
-			throw new NotImplementedException ();
+			return new string[0];
 		}
 
 		public void DeleteFile (string filename)
@@ -123,7 +123,7 @@ namespace Xamarin.InsightsCore
 
 		public bool IsCompressedStreamSupported ()
 		{
-			throw new NotImplementedException ();
+			return false;
 		}
 
 		public Stream GetCompressedStream (Stream stream, CompressionMode compressionMode)

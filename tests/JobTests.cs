@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -83,6 +84,34 @@ namespace Xamarin.Tests
 			});
 
 			Assert.Single(StandIn.Received("oncekey"), line => line.Contains(" track r6: Once "));
+		}
+	
+		[Fact]
+		public void DebugModeCompletesEveryCallAndWritesAndSendsNothing()
+		{
+			var domain = Run(() =>
+			{
+				Insights.Initialize(Insights.DebugModeKey, "1.0", "tests", Cache);
+				Insights.Identify("debug-user", "name", "Ada");
+				Insights.Identify("debug-user", new Dictionary<string, string> { { "email", "ada@example.org" } });
+				Insights.Track("Debugged", "key", "value");
+				using (var handle = Insights.TrackTime("Timed"))
+					handle.Start();
+				Insights.Report(new InvalidOperationException("debug"), Insights.Severity.Error);
+				Insights.Save().Wait();
+				Insights.IsSuspended = !Insights.IsSuspended;
+				Insights.DisableCollectionTypes = Insights.CollectionTypes.Locale;
+				Insights.DisableCollection = Insights.DisableDataTransmission = Insights.DisableExceptionCatching = true;
+				Insights.ForceDataTransmission = true;
+				Insights.PurgePendingCrashReports().Wait();
+				Insights.PurgeAllPendingData().Wait();
+				Insights.Terminate();
+				Show("files", Directory.Exists(Cache) ? Directory.GetFileSystemEntries(Cache).Length : 0);
+			});
+
+			Assert.Equal(0, domain.GetData("files"));
+			Thread.Sleep(6000);
+			Assert.Empty(StandIn.Received(Insights.DebugModeKey));
 		}
 	}
 }
