@@ -191,7 +191,7 @@ namespace Xamarin.InsightsCore
 		/// <param name="skipJournalFilename">Skip journal filename.</param>
 		public bool SendOldJournals(string skipJournalFilename)
 		{
-			if (!this.networkAvailability.IsActive)
+			if (!this.networkAvailability.IsActive && !this.networkAvailability.TestCommunication(apiHost))
 				return false;
 
 			JournalFilenameMangler olderJournalFileName;

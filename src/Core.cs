@@ -422,7 +422,8 @@ namespace Xamarin.InsightsCore
 						if (result.Exception != null)
 						{
 							Device.PlatformServices.LogDebug("Could not post to webapi: " + result.Exception.Message);
-							this.WebApi.AddBlobsToCache(result.QueuedJournal);
+							// Kept on disk, where the next communication sends it as an old journal.
+							result.QueuedJournal.Close();
 						}
 					})
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -22,12 +23,18 @@ namespace Xamarin.Tests
 
 		static StandIn()
 		{
+			var port = FreePort();
+			new Server(port, received).Start();
+			Environment.SetEnvironmentVariable("INSIGHTS_API_HOST", $"http://127.0.0.1:{port}/api");
+		}
+
+		public static int FreePort()
+		{
 			var free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
 			var port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
-			new Server(port, received).Start();
-			Environment.SetEnvironmentVariable("INSIGHTS_API_HOST", $"http://127.0.0.1:{port}/api");
+			return port;
 		}
 
 		public static string[] Received(string key)
@@ -40,17 +47,35 @@ namespace Xamarin.Tests
 	public class JobTests
 	{
 		// A job hands what it saw back through the domain's data; asserts run outside it.
-		static AppDomain Run(CrossAppDomainDelegate job)
+		static AppDomain Run(CrossAppDomainDelegate job, string cache = null, string key = null)
 		{
-			var cache = Path.Combine(Path.GetTempPath(), "insights-" + Guid.NewGuid().ToString("N"));
 			StandIn.Received("");
-			var domain = AppDomain.CreateDomain(cache, null, AppDomain.CurrentDomain.SetupInformation);
-			domain.SetData("cache", cache);
+			var domain = AppDomain.CreateDomain("job", null, AppDomain.CurrentDomain.SetupInformation);
+			domain.SetData("cache", cache ?? NewCache());
+			domain.SetData("key", key);
 			domain.DoCallBack(job);
 			return domain;
 		}
 
+		static string NewCache() => Path.Combine(Path.GetTempPath(), "insights-" + Guid.NewGuid().ToString("N"));
+
 		static string Cache => (string)AppDomain.CurrentDomain.GetData("cache");
+
+		static string Key => (string)AppDomain.CurrentDomain.GetData("key");
+
+		// Runs tests/App.cs as a process of its own against the given server; returns its exit code.
+		static int Start(string host, params string[] args)
+		{
+			var start = new ProcessStartInfo("mono", $"\"{new Uri(typeof(App).Assembly.CodeBase).LocalPath}\" {string.Join(" ", args)}")
+				{ UseShellExecute = false, RedirectStandardError = true };
+			start.EnvironmentVariables["INSIGHTS_API_HOST"] = host;
+			using (var app = Process.Start(start))
+			{
+				app.StandardError.ReadToEnd();
+				app.WaitForExit();
+				return app.ExitCode;
+			}
+		}
 
 		static void Show(string name, object value) => AppDomain.CurrentDomain.SetData(name, value);
 
@@ -112,6 +137,91 @@ namespace Xamarin.Tests
 			Assert.Equal(0, domain.GetData("files"));
 			Thread.Sleep(6000);
 			Assert.Empty(StandIn.Received(Insights.DebugModeKey));
+		}
+			[Theory]
+		[InlineData("startupcrashkey", 0, true)]
+		[InlineData("latecrashkey", 5500, false)]
+		public void AnUnhandledExceptionIsReportedOnTheNextStartOnly(string key, int delay, bool startup)
+		{
+			var cache = NewCache();
+			Assert.NotEqual(0, Start(Environment.GetEnvironmentVariable("INSIGHTS_API_HOST"), key, cache, delay.ToString()));
+			Assert.Single(Directory.GetFiles(cache, "*.note"));
+
+			CrossAppDomainDelegate next = () =>
+			{
+				Insights.HasPendingCrashReport += (sender, isStartupCrash) => Show("pending", isStartupCrash);
+				Insights.Initialize(Key, "1.0", "tests", Cache);
+				Insights.PurgePendingCrashReports().Wait();
+				Show("journals", Directory.GetFiles(Cache, "*.json.gz").Length);
+			};
+			var second = Run(next, cache, key);
+			Assert.Equal(startup, second.GetData("pending"));
+			Assert.Equal(0, second.GetData("journals"));
+			Assert.Empty(Directory.GetFiles(cache, "*.note"));
+			Assert.Null(Run(next, cache, key).GetData("pending"));
+
+			var received = StandIn.Received(key);
+			Assert.Single(received, line => line.EndsWith(" track r6: X-App-State {status=Crashed}"));
+			Assert.Single(received, line => line.EndsWith(" crash r12: System.InvalidOperationException: crashed on purpose (error, X-Unhandled-Exception)"));
+		}
+
+		[Fact]
+		public void JournalsKeptOfflineArePostedOnceEachOnTheNextStart()
+		{
+			var cache = NewCache();
+			Assert.Equal(0, Start($"http://127.0.0.1:{StandIn.FreePort()}/api", "offlinekey", cache, "offline"));
+			Assert.NotEmpty(Directory.GetFiles(cache, "*.json.gz"));
+
+			Run(() =>
+			{
+				Insights.Initialize(Key, "1.0", "tests", Cache);
+				Insights.PurgeAllPendingData().Wait();
+			}, cache, "offlinekey");
+
+			var received = StandIn.Received("offlinekey");
+			Assert.Single(received, line => line.Contains(" track r6: Before "));
+			Assert.Single(received, line => line.EndsWith(" track r6: X-App-State {status=Terminated}"));
+			Assert.Empty(Directory.GetFiles(cache, "*.json.gz"));
+		}
+
+		[Fact]
+		public void DisableExceptionCatchingLeavesNoCrashNote()
+		{
+			var cache = NewCache();
+			Assert.NotEqual(0, Start(Environment.GetEnvironmentVariable("INSIGHTS_API_HOST"), "uncaughtkey", cache, "0", "uncaught"));
+			Assert.NotEmpty(Directory.GetFiles(cache, "*.json.gz"));
+			Assert.Empty(Directory.GetFiles(cache, "*.note"));
+		}
+
+		[Fact]
+		public void CollectionSwitchesHoldBackWhatTheyName()
+		{
+			var domain = Run(() =>
+			{
+				Insights.DisableCollectionTypes = Insights.CollectionTypes.HardwareInfo | Insights.CollectionTypes.Locale;
+				Insights.Initialize("switchkey", "1.0", "tests", Cache);
+				Insights.DisableCollection = true;
+				Insights.Track("Uncollected");
+				Insights.DisableCollection = false;
+				Insights.DisableDataTransmission = true;
+				Insights.Track("Kept");
+				Thread.Sleep(6000);
+				Insights.Save().Wait();
+				Show("kept", Directory.GetFiles(Cache, "*.json.gz").SelectMany(IOWriter.ReadBlobImage)
+					.Count(blob => blob.DataString.Contains("\"TrackId\": \"Kept\"")));
+			});
+			Assert.Equal(1, domain.GetData("kept"));
+			Assert.Empty(StandIn.Received("switchkey"));
+
+			domain.DoCallBack(() =>
+			{
+				Insights.DisableDataTransmission = false;
+				Insights.PurgeAllPendingData().Wait();
+			});
+			var received = StandIn.Received("switchkey");
+			Assert.Single(received, line => line.Contains(" track r6: Kept "));
+			Assert.DoesNotContain(received, line => line.Contains("Uncollected"));
+			Assert.Single(received, line => line.Contains(" device r9: ") && line.EndsWith(" Model=- CpuCount=- Locale=-"));
 		}
 	}
 }

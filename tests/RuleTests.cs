@@ -21,5 +21,29 @@ namespace Xamarin.Tests
 			var unpacked = platform.GetCompressedStream(new MemoryStream(packed.ToArray()), CompressionMode.Decompress);
 			Assert.Equal(text, new StreamReader(unpacked, Encoding.UTF8).ReadToEnd());
 		}
+	
+		// The first commit's debug-mode poster answers pings as its flags say.
+		[Fact]
+		public void TheNetworkIsActiveAfterAPongOnAnAllowedOrForcedNetwork()
+		{
+			var poster = new DebugModeWebPoster();
+			var network = new NetworkAvailability(poster);
+			var asked = 0;
+			MessageBus.AddListener(MessageBusEvent.SendDeviceInfo, (name, data) => asked++);
+
+			Assert.False(network.TestCommunication("host"));
+			Assert.Equal("Network state is disabled. Can not ping webapi", network.IsActiveReason);
+			poster.ShouldReturnPingTrue = poster.ShouldReturnNewDeviceInfoRequest = true;
+			Assert.True(network.TestCommunication("host"));
+			Assert.Equal(1, asked);
+
+			network.NetworkState = FuzzyNetworkState.Expensive;
+			Assert.False(network.IsActive);
+			network.ForceCommunication = true;
+			Assert.True(network.IsActive);
+			network.IsActive = false;
+			Assert.False(network.IsActive);
+			Assert.Equal("Network state is disabled manually", network.IsActiveReason);
+		}
 	}
 }
