@@ -1,13 +1,75 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xamarin.InsightsCore;
+using Xamarin.InsightsCore.Json;
+using Xamarin.InsightsCore.Resources;
 using Xamarin.InsightsCore.States;
 using Xunit;
 
 namespace Xamarin.Tests
 {
+	// These run in the test runner's own domain, with the platform of the first commit's test
+	// constructor, which hooks no handler.
 	public class RuleTests
 	{
+		static RuleTests()
+		{
+			Device.PlatformServices = new PlatformServices(null);
+		}
+
+		[Fact]
+		public void TinyJsonEscapesStringsNestsValuesAndWritesNulls()
+		{
+			var text = "say \"hi\"\\ \t\r\n";
+			var json = new Dictionary<string, object> {
+				{ "text", text },
+				{ "none", null },
+				{ "list", new object[] { 1, 2.5, true, null, new Drive { Name = "c" } } },
+			}.Serialize();
+
+			Assert.Equal("{\"text\": \"say \\\"hi\\\"\\\\ \\t\\r\\n\",\"none\": null,\"list\": [1,2.5,true,null," +
+				"{\"Name\": \"c\",\"Size\": 0,\"getType\": \"Xamarin.InsightsCore.Json.Drive\"}]}", json);
+			Assert.Equal(text, TinyJson.Unescape(json.Substring(10, json.IndexOf("\",\"none") - 10)));
+			Assert.Equal("", TinyJson.Serialize(null));
+			Assert.Equal("[[\"X-Xamarin-MaxRecursionLevelReached\"]]", new[] { new[] { new int[0] } }.Serialize(2));
+		}
+
+		[Fact]
+		public void JournalFilesAreMatchedByKeyAndTakenOldestFirst()
+		{
+			var listing = new[] {
+				"/cache/XamarinInsightsJournalv2-200-key-b.json.gz",
+				"/cache/XamarinInsightsJournalv2-10-other-a.json.gz",
+				"/cache/XamarinInsightsJournalv2-30-key-c.json.gz",
+				"/cache/xamPendingCrashReport-key.note",
+			};
+
+			var oldest = JournalManager.GetOldestJournalFilename(listing, "key");
+			Assert.Equal(("/cache/XamarinInsightsJournalv2-30-key-c.json.gz", 30, "key", "c"),
+				(oldest.JournalName, oldest.Timestamp, oldest.ApiKey, oldest.UniqueKey));
+			Assert.Null(JournalManager.GetOldestJournalFilename(listing, "none"));
+			var journal = new Journal("key");
+			Assert.Equal(journal.Timestamp, JournalFilenameMangler.MangleFilename(journal.JournalName).Timestamp);
+			Assert.Throws<JournalFilenameIsNotValid>(() => JournalFilenameMangler.MangleFilename("journal.json"));
+		}
+
+		[Fact]
+		public void TrackDataLosesTheReservedKeysAndATrackHandleFiresOnce()
+		{
+			IDictionary<string, string> data = Strings.ReservedTrackKeywords.ToDictionary(key => key, key => "the app's");
+			data["kept"] = "yes";
+			Device.Core.SanatizeTrackData(ref data);
+			Assert.Equal(new[] { "kept" }, data.Keys);
+
+			var fired = 0;
+			var handle = new TrackHandle("Timed", data, (sender, args) => fired++);
+			handle.Stop();
+			Assert.Throws<TrackAlreadyFired>(() => handle.Dispose());
+			Assert.Equal(1, fired);
+		}
+
 		[Fact]
 		public void ThePlatformsCompressedStreamRoundTripsThroughGzip()
 		{
