@@ -57,7 +57,8 @@ namespace Xamarin.InsightsCore
         }
         public override bool Equals(object obj)
         {
-            return obj.GetHashCode() == GetHashCode();
+            var other = obj as ApiBlob;
+            return other != null && other.Endpoint == Endpoint && other.ApiRevision == ApiRevision && other.DataString == DataString;
         }
         public override string ToString()
         {

@@ -120,8 +120,11 @@ namespace Xamarin.InsightsCore
             flushQueued = true;
             Utilities.Delay(1000).ContinueWith(task => 
             {
-                FlushToDisk(true); 
-                flushQueued = false;
+                lock (lockObj)
+                {
+                    flushQueued = false;
+                    FlushToDisk(true); 
+                }
             });
         }
 

@@ -272,7 +272,6 @@ namespace Xamarin.InsightsCore
 				if (curpath.EndsWith(xamStartupCrash))
 				{
 					startupCrashFileFound = true;
-					break;
 				}
 			}
 
@@ -628,7 +627,7 @@ namespace Xamarin.InsightsCore
 			{
 				foreach (DictionaryEntry pair in extraData)
 				{
-					exception.Data.Add(pair.Key, pair.Value);
+					exception.Data[pair.Key] = pair.Value;
 				}
 			}
 

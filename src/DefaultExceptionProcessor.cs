@@ -37,6 +37,8 @@ namespace Xamarin.InsightsCore
 			{
 				StackFrame frame = stackTrace.GetFrame(i);
 				MethodBase method = frame.GetMethod();
+				if (method == null)
+					continue;
 				Dictionary<string, object> callStackDictionary = new Dictionary<string, object>();
 				if (method.DeclaringType != null)
 				{

@@ -35,7 +35,7 @@ namespace Xamarin.InsightsCore
 			get { return journal.JournalName; }
 		}
 		/// <summary>
-		/// Counts CacheApi calls that have started but not yet enqueued their blob; Save spins
+		/// Counts CacheApi calls that have started and not yet ended; Save spins
 		/// until it reaches zero.
 		/// </summary>
 		volatile int queuedBlobs = 0;
@@ -138,8 +138,11 @@ namespace Xamarin.InsightsCore
 				// If the lock is held, for example by CacheApi or TakeJournal, this save is
 				// skipped rather than waited for.
 				if (Monitor.TryEnter (journalLock)) {
-					IOWriter.WriteDiskImage (journal.JournalName, journal.JsonRepresentation);
-					Monitor.Exit (journalLock);
+					try {
+						IOWriter.WriteDiskImage (journal.JournalName, journal.JsonRepresentation);
+					} finally {
+						Monitor.Exit (journalLock);
+					}
 				}
 			});
 		}
@@ -150,28 +153,30 @@ namespace Xamarin.InsightsCore
 
 			var deferredSave = Utilities.GetCompletedTask ();
 
-			lock (journalLock) {
-				// Rotation needs all three conditions: the journal was not stamped in this same
-				// second, it holds entries, and its estimated size is at least 262144 bytes (256
-				// KiB). The old journal is then closed on a background task, which the caller gets
-				// back.
-				if (journal.Timestamp != Utilities.GetUnixTimestamp () && journal.Count > 0
-				    && journal.ApproximateJournalSizeInBytes >= 262144) {
-					var oldJournal = journal;
-					journal = new Journal (apiKey);
-					deferredSave = Task.Factory.StartNew (() => oldJournal.Close ());
+			try {
+				lock (journalLock) {
+					// Rotation needs all three conditions: the journal was not stamped in this same
+					// second, it holds entries, and its estimated size is at least 262144 bytes (256
+					// KiB). The old journal is then closed on a background task, which the caller gets
+					// back.
+					if (journal.Timestamp != Utilities.GetUnixTimestamp () && journal.Count > 0
+					    && journal.ApproximateJournalSizeInBytes >= 262144) {
+						var oldJournal = journal;
+						journal = new Journal (apiKey);
+						deferredSave = Task.Factory.StartNew (() => oldJournal.Close ());
+					}
+
+					var blob = new ApiBlob (endpoint, payload);
+
+					if (payload is RawException)
+						blob.LazyCacheDataString ();
+
+					this.journal.Enqueue (blob);
+
+					return deferredSave;
 				}
-
-				var blob = new ApiBlob (endpoint, payload);
-
-				if (payload is RawException)
-					blob.LazyCacheDataString ();
-
-				this.journal.Enqueue (blob);
-
+			} finally {
 				Interlocked.Decrement (ref queuedBlobs);
-
-				return deferredSave;
 			}
 		}
 	}

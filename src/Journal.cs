@@ -97,9 +97,10 @@ namespace Xamarin.InsightsCore
 
 		private void OnSavedJournal()
 		{
-			if (this.saved != null)
+			var handler = this.saved;
+			if (handler != null)
 			{
-				this.saved(this);
+				handler(this);
 			}
 		}
 

@@ -156,9 +156,10 @@ namespace Xamarin.InsightsCore
 					headers = ClientPoster.TestPing(apiHost);
 					testCommunicationResult = headers.ContainsKey("X-Pong");
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					throw e;
+					testCommunicationResult = false;
+					throw;
 				}
 				finally
 				{

@@ -339,7 +339,7 @@ namespace Xamarin.InsightsCore
                 Directory.CreateDirectory(ConfigDirectory);
             }
             var filename = Path.Combine(ConfigDirectory, id);
-            return File.OpenWrite(filename);
+            return File.Create(filename);
         }
 
         public string[] GetDirectoryListing()
@@ -445,7 +445,7 @@ namespace Xamarin.InsightsCore
                 Exception = exception
             };
             LogDebug("Handling exception: " + exception);
-            UnhandledException(sender, args);
+            UnhandledException?.Invoke(sender, args);
         }
 
         void CurrentDomainOnUnhandledException(object sender, UnhandledExceptionEventArgs unhandledExceptionEventArgs)
@@ -456,7 +456,7 @@ namespace Xamarin.InsightsCore
 
 		void MockOnUnhandledException(object sender, PortableUnhandledExceptionEventArgs portableUnhandledExceptionEventArgs)
 		{
-			this.UnhandledException(sender, portableUnhandledExceptionEventArgs);
+			this.UnhandledException?.Invoke(sender, portableUnhandledExceptionEventArgs);
 		}
 
         Stream GetFileReadStreamBlocking(string id)
@@ -487,8 +487,8 @@ namespace Xamarin.InsightsCore
             {
                 try
                 {
-                    var ctrTotalMemory = new PerformanceCounter("Mono Memory", "Total Physical Memory");
-                    return ctrTotalMemory.RawValue;
+                    using (var ctrTotalMemory = new PerformanceCounter("Mono Memory", "Total Physical Memory"))
+                        return ctrTotalMemory.RawValue;
                 }
                 catch (InvalidOperationException){}
                 catch (TypeLoadException){}
@@ -497,11 +497,13 @@ namespace Xamarin.InsightsCore
             else
             {                
                 long totalMemory = 0;
-                var mgmtClass = new ManagementObjectSearcher("SELECT MaxCapacity FROM Win32_PhysicalMemoryArray");
-                foreach(ManagementObject wmi in mgmtClass.Get())
+                using (var mgmtClass = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
+                using (var results = mgmtClass.Get())
+                foreach(ManagementObject wmi in results)
+                using (wmi)
                 {
-                    var maxCapacity = Convert.ToInt64(wmi.Properties["MaxCapacity"].Value) * 1024L;
-                    totalMemory = (totalMemory < maxCapacity) ? maxCapacity : totalMemory;
+                    var installed = Convert.ToInt64(wmi.Properties["TotalPhysicalMemory"].Value);
+                    totalMemory = (totalMemory < installed) ? installed : totalMemory;
                 }
                 return totalMemory;
             }

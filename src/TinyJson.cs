@@ -39,13 +39,13 @@ namespace Xamarin.InsightsCore
         };
 
 		/// <summary>
-		/// A maxRecursion of 0 means no limit (uint.MaxValue), and a null object yields an empty
-		/// string rather than "null". Dictionaries are tested before enumerables because every
-		/// IDictionary is also IEnumerable.
+		/// A maxRecursion of 0 means the default of 16 levels, so a graph with a cycle ends in the
+		/// marker too, and a null object yields an empty string rather than "null". Dictionaries
+		/// are tested before enumerables because every IDictionary is also IEnumerable.
 		/// </summary>
 		public static string Serialize(this object obj, uint maxRecursion = 0, JsonOptions options = JsonOptions.None)
 		{
-			var recurse = maxRecursion == 0 ? uint.MaxValue : maxRecursion;
+			var recurse = maxRecursion == 0 ? 16 : maxRecursion;
 			// Preallocates room for one million characters so large reports need fewer buffer
 			// growths.
 			var builder = new StringBuilder(1000000);
@@ -164,11 +164,18 @@ namespace Xamarin.InsightsCore
 			else if (value is System.UInt64)
 				TinyJson.SerializeNumber(ref builder, (ulong)value);
 
+			// NaN and the infinities, which JSON has no number for, are written as strings.
+			else if ((value is System.Single || value is System.Double) && (double.IsNaN(Convert.ToDouble(value)) || double.IsInfinity(Convert.ToDouble(value))))
+				TinyJson.SerializeString(ref builder, Convert.ToString(value, CultureInfo.InvariantCulture));
+
 			else if (value is System.Single)
 				TinyJson.SerializeNumber(ref builder, (float)value);
 
 			else if (value is System.Double)
 				TinyJson.SerializeNumber(ref builder, (double)value);
+
+			else if (value is System.Decimal || value is System.Int16 || value is System.UInt16 || value is System.Byte || value is System.SByte)
+				builder.Append(((IFormattable)value).ToString("G", CultureInfo.InvariantCulture));
 
 			else if (value is System.Collections.IDictionary)
 				TinyJson.SerializeDictionary(ref builder, value as System.Collections.IDictionary, recursionLevel, indent, options);
@@ -267,16 +274,18 @@ namespace Xamarin.InsightsCore
 
 				// A separator goes before each member except the first. Any exception while
 				// reading or writing the value is caught, and the loop moves on to the next
-				// member.
+				// member; the value is read before the separator, so a member that cannot be
+				// read leaves none behind.
 				try
 				{
+					var value = prop.GetValue(obj, null);
+
 					if (!first && builder != null)
                     {
 						builder.Append((options & JsonOptions.Indent) != 0 ? ",\n" : ",");
                     }
 
 					var name = prop.Name;
-					var value = prop.GetValue(obj, null);
 
 					PreStylize(ref builder, indent+1, options);
 
@@ -382,26 +391,27 @@ namespace Xamarin.InsightsCore
 		}
 
 		/// <summary>
-		/// Writes a dictionary key inside the quotes the caller adds. String keys are copied as
-		/// they are, and numeric and char keys go through their ToString. Any other key becomes its
+		/// Writes a dictionary key inside the quotes the caller adds. String and char keys are
+		/// escaped, and numeric keys go through their ToString. Any other key becomes its escaped
 		/// text, a dash and its hash code, so a key that prints as Foo with hash 42 becomes Foo-42.
 		/// </summary>
 		public static void EscapeKey(ref StringBuilder builder, object key)
 		{
-			if (key is string)
-				builder.Append((string)key);
+			if (key is string || key is char)
+				Escape(ref builder, key.ToString());
 
 			else if (key is int || key is long || key is float || key is double || key is byte || key is sbyte ||
-				key is char || key is decimal || key is uint || key is ulong || key is short || key is ushort)
+				key is decimal || key is uint || key is ulong || key is short || key is ushort)
 				builder.Append(key);
 
 			else
-				builder.Append(key + "-" + key.GetHashCode());
+				Escape(ref builder, key + "-" + key.GetHashCode());
 		}
 
 		/// <summary>
 		/// Backslash-escapes the quote, the backslash and the five control characters \r \n \t \b
-		/// \f; every other character is copied unchanged.
+		/// \f; any other control character becomes \u and its four hex digits, and every other
+		/// character is copied unchanged.
 		/// </summary>
 		public static void Escape(ref StringBuilder builder, string str)
 		{
@@ -415,7 +425,12 @@ namespace Xamarin.InsightsCore
 					case '\f':	builder.Append("\\f"); break;
 					case '"':	builder.Append("\\\""); break;
 					case '\\':	builder.Append("\\\\"); break;
-					default:	builder.Append(str[i]); break;
+					default:
+						if (str[i] < ' ')
+							builder.Append("\\u" + ((int)str[i]).ToString("x4"));
+						else
+							builder.Append(str[i]);
+						break;
 				}
 		}
 

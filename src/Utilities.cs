@@ -33,15 +33,16 @@ namespace Xamarin.InsightsCore
             System.Threading.Timer timer = null;
 
             // Each pending timer stays in TimersHashSet until its callback runs and removes it,
-            // which keeps the timer referenced until it fires.
-            timer = new System.Threading.Timer ((obj) => {
-                tcs.SetResult (null);
-                lock (TimersHashSetLock) {
-                    TimersHashSet.Remove(timer);
-                }
-            }, null, milliseconds, Timeout.Infinite);
-
+            // which keeps the timer referenced until it fires. It is made under the lock, so its
+            // callback cannot remove it before it is added.
             lock(TimersHashSetLock) {
+                timer = new System.Threading.Timer ((obj) => {
+                    tcs.SetResult (null);
+                    lock (TimersHashSetLock) {
+                        TimersHashSet.Remove(timer);
+                    }
+                }, null, milliseconds, Timeout.Infinite);
+
                 TimersHashSet.Add(timer);
             }
 
@@ -51,13 +52,13 @@ namespace Xamarin.InsightsCore
         public static Task Delay(int milliseconds, CancellationToken cancellationToken) 
         {
             TaskCompletionSource<object> tcs = new TaskCompletionSource<object> ();
-            // If cancellation has been requested by the time the timer fires, the task is never
+            // If cancellation has been requested by the time the delay ends, the task is never
             // completed.
-            new System.Threading.Timer ((obj) => {
+            Delay (milliseconds).ContinueWith (task => {
                 if (!cancellationToken.IsCancellationRequested) {
                     tcs.TrySetResult (null);
                 }
-            }, null, 0, Timeout.Infinite).Change(milliseconds, Timeout.Infinite);
+            });
             return tcs.Task;
         }
 
@@ -65,7 +66,8 @@ namespace Xamarin.InsightsCore
         {
             // Blocks the calling thread for the given time by waiting on an event that nothing
             // sets.
-            new ManualResetEvent (false).WaitOne (milliseconds);
+            using (var wait = new ManualResetEvent (false))
+                wait.WaitOne (milliseconds);
         }
 
         /// <summary>

@@ -93,6 +93,10 @@ namespace Xamarin.InsightsCore
 			{
 				return new Dictionary<string, string>();
 			}
+			catch (AggregateException e) when (e.GetBaseException() is WebException)
+			{
+				return new Dictionary<string, string>();
+			}
 		}
 
 		static void WriteStringToStream(Stream stream, string content, WebPosterCompression compressionType)

@@ -34,8 +34,25 @@ namespace Xamarin.Tests
 			Assert.Null(Run(next, cache, key).GetData("pending"));
 
 			var received = StandIn.Received(key);
-			Assert.Single(received, line => line.EndsWith(" track r6: X-App-State {status=Crashed}"));
-			Assert.Single(received, line => line.EndsWith(" crash r12: System.InvalidOperationException: crashed on purpose (error, X-Unhandled-Exception)"));
+			Assert.Single(received, line => line.EndsWith(" track r1: X-App-State {status=Crashed}"));
+			Assert.Single(received, line => line.EndsWith(" crash r7: System.InvalidOperationException: crashed on purpose (error, X-Unhandled-Exception)"));
+		}
+
+		[Fact]
+		public void BothCrashNotesAreReportedAndDeletedOnTheNextStart()
+		{
+			var cache = NewCache();
+			Directory.CreateDirectory(cache);
+			File.WriteAllText(Path.Combine(cache, "xamPendingStartupCrashReport-crashnoteskey.note"), "");
+			File.WriteAllText(Path.Combine(cache, "xamPendingCrashReport-crashnoteskey.note"), "");
+
+			var domain = Run(() =>
+			{
+				Insights.HasPendingCrashReport += (sender, isStartupCrash) => Show("pending", isStartupCrash);
+				Insights.Initialize(Key, "1.0", "tests", Cache);
+			}, cache, "crashnoteskey");
+			Assert.Equal(true, domain.GetData("pending"));
+			Assert.Empty(Directory.GetFiles(cache, "*.note"));
 		}
 
 		[Fact]
@@ -52,8 +69,8 @@ namespace Xamarin.Tests
 			}, cache, "offlinekey");
 
 			var received = StandIn.Received("offlinekey");
-			Assert.Single(received, line => line.Contains(" track r6: Before "));
-			Assert.Single(received, line => line.EndsWith(" track r6: X-App-State {status=Terminated}"));
+			Assert.Single(received, line => line.Contains(" track r1: Before "));
+			Assert.Single(received, line => line.EndsWith(" track r1: X-App-State {status=Terminated}"));
 			Assert.Empty(Directory.GetFiles(cache, "*.json.gz"));
 		}
 

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading;
+using Xamarin.InsightsCore;
 using Xunit;
 using static Xamarin.Tests.Jobs;
 
@@ -21,7 +23,7 @@ namespace Xamarin.Tests
 				Insights.PurgeAllPendingData().Wait();
 			});
 
-			var identities = StandIn.Received("identifykey").Where(line => line.Contains(" identity r6: "));
+			var identities = StandIn.Received("identifykey").Where(line => line.Contains(" identity r1: "));
 			Assert.Equal(new[] { "user-7 {email=ada@example.org}", "user-7 {name=Ada}" }, identities.Select(line => line.Split(new[] { ": " }, 2, StringSplitOptions.None)[1]));
 		}
 
@@ -34,12 +36,14 @@ namespace Xamarin.Tests
 				Insights.Track("Viewed", new Dictionary<string, string> { { "screen", "main" }, { "X-App-State", "the app's" } });
 				Insights.Track("Clicked", "button", "ok");
 				Insights.Track("", "dropped", "yes");
+				Insights.Track("Quoted", "say \"hi\"", "yes");
 				Insights.PurgeAllPendingData().Wait();
 			});
 
 			var received = StandIn.Received("trackkey");
-			Assert.Single(received, line => line.EndsWith(" track r6: Viewed {screen=main}"));
-			Assert.Single(received, line => line.EndsWith(" track r6: Clicked {button=ok}"));
+			Assert.Single(received, line => line.EndsWith(" track r1: Viewed {screen=main}"));
+			Assert.Single(received, line => line.EndsWith(" track r1: Clicked {button=ok}"));
+			Assert.Single(received, line => line.EndsWith(" track r1: Quoted {say \"hi\"=yes}"));
 			Assert.DoesNotContain(received, line => line.Contains("dropped") || line.Contains("the app's"));
 		}
 
@@ -58,8 +62,8 @@ namespace Xamarin.Tests
 			});
 
 			var received = StandIn.Received("timekey");
-			Assert.InRange(Duration(received.Single(line => line.Contains(" track r6: Loading {file=data.txt, "))), 300, 2000);
-			Assert.InRange(Duration(received.Single(line => line.Contains(" track r6: Saving {"))), 200, 2000);
+			Assert.InRange(Duration(received.Single(line => line.Contains(" track r1: Loading {file=data.txt, "))), 300, 2000);
+			Assert.InRange(Duration(received.Single(line => line.Contains(" track r1: Saving {"))), 200, 2000);
 		}
 
 		static int Duration(string line) => int.Parse(line.Split(new[] { "X-Xamarin-Duration=" }, StringSplitOptions.None)[1].TrimEnd('}'));
@@ -67,21 +71,29 @@ namespace Xamarin.Tests
 		[Fact]
 		public void ReportPostsEachExceptionWithItsSeverity()
 		{
-			Run(() =>
+			var domain = Run(() =>
 			{
 				Insights.Initialize("reportkey", "1.0", "tests", Cache);
 				Insights.Report(new InvalidOperationException("first"));
 				Insights.Report(new ArgumentException("second"), new Dictionary<string, string> { { "field", "name" } }, Insights.Severity.Error);
 				Insights.Report(new IOException("third"), "path", "/tmp", Insights.Severity.Critical);
 				Insights.Report(null);
+				// A frame of a compiled lambda has no method to look up.
+				try { Expression.Lambda<Action>(Expression.Throw(Expression.Constant(new FormatException("fourth")))).Compile()(); }
+				catch (FormatException e) { Insights.Report(e); }
+				Insights.Save().Wait();
+				Show("frames", Directory.GetFiles(Cache, "*.json.gz").SelectMany(IOWriter.ReadBlobImage)
+					.Any(blob => blob.DataString.Contains("fourth") && blob.DataString.Contains("X-Xamarin-StackTrace")));
 				Insights.PurgeAllPendingData().Wait();
 			});
 
-			var reports = StandIn.Received("reportkey").Where(line => line.Contains(" crash r12: ")).Select(line => line.Split(new[] { " crash r12: " }, StringSplitOptions.None)[1]);
+			var reports = StandIn.Received("reportkey").Where(line => line.Contains(" crash r7: ")).Select(line => line.Split(new[] { " crash r7: " }, StringSplitOptions.None)[1]);
 			Assert.Equal(new[] {
 				"System.InvalidOperationException: first (warning, X-Handled-Exception)",
 				"System.ArgumentException: second (error, X-Handled-Exception)",
-				"System.IO.IOException: third (critical, X-Handled-Exception)" }, reports);
+				"System.IO.IOException: third (critical, X-Handled-Exception)",
+				"System.FormatException: fourth (warning, X-Handled-Exception)" }, reports);
+			Assert.True((bool)domain.GetData("frames"));
 		}
 	}
 }

@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xamarin.InsightsCore;
 using Xamarin.InsightsCore.Json;
 using Xamarin.InsightsCore.Resources;
@@ -34,6 +37,76 @@ namespace Xamarin.Tests
 			Assert.Equal(text, TinyJson.Unescape(json.Substring(10, json.IndexOf("\",\"none") - 10)));
 			Assert.Equal("", TinyJson.Serialize(null));
 			Assert.Equal("[[\"X-Xamarin-MaxRecursionLevelReached\"]]", new[] { new[] { new int[0] } }.Serialize(2));
+		}
+
+		[Fact]
+		public void TinyJsonWritesValidJsonForOddKeysValuesAndMembers()
+		{
+			Assert.Equal("{\"say \\\"hi\\\"\": 1,\"\\\"\": 2}", new Dictionary<object, int> { { "say \"hi\"", 1 }, { '"', 2 } }.Serialize());
+			Assert.Equal("[1.50,-2,3,-4,5]", new object[] { 1.50m, (short)-2, (byte)3, (sbyte)-4, (ushort)5 }.Serialize());
+			var odd = new Odd();
+			Assert.Equal("{\"Before\": 1,\"Parent\": null,\"getType\": \"Xamarin.Tests.RuleTests+Odd\"}", odd.Serialize());
+			odd.Parent = odd;
+			Assert.Contains(TinyJson.MaxRecursionLevelReached, odd.Serialize());
+		}
+
+		public class Odd
+		{
+			public int Before => 1;
+			public int Throws => throw new InvalidOperationException();
+			public int this[int index] => index;
+			public Odd Parent;
+		}
+
+		[Fact]
+		public void AFailedQueueOrWriteLeavesSaveAndTheJournalFree()
+		{
+			var api = new WebApi("rules");
+			Action queueNothing = () => api.CacheApi("track", 1, null);
+			Assert.Throws<NullReferenceException>(queueNothing);
+			// This platform has no cache directory, so its write fails with an ArgumentNullException.
+			Assert.True(api.Save().ContinueWith(save => save.IsFaulted).Wait(5000));
+			Assert.True(Task.Run(() => api.CacheApi("track", 1, new Track("", "After", null))).Wait(5000));
+		}
+
+		[Fact]
+		public void ACachedStringIsWrittenAgainAfterAFailedWrite()
+		{
+			var platform = (PlatformServices)Device.PlatformServices;
+			var cached = new CachedString("cached.txt", true);
+			cached.Update("lost");
+			Thread.Sleep(1500);
+			platform.OverrideCacheDirectory = Jobs.NewCache();
+			try
+			{
+				cached.Update("kept");
+				Thread.Sleep(1500);
+				Assert.Equal("kept", IOWriter.ReadDiskImage("cached.txt"));
+			}
+			finally
+			{
+				platform.OverrideCacheDirectory = null;
+			}
+		}
+
+		[Fact]
+		public void AFileRewrittenShorterKeepsNoOldBytes()
+		{
+			var platform = new PlatformServices(null) { OverrideCacheDirectory = Jobs.NewCache() };
+			foreach (var text in new[] { "a longer text", "short" })
+				using (var writer = new StreamWriter(platform.GetFileWriteStreamBlocking("file.txt")))
+					writer.Write(text);
+			Assert.Equal("short", File.ReadAllText(Path.Combine(platform.OverrideCacheDirectory, "file.txt")));
+		}
+
+		[Fact]
+		public void ACancellableDelayWaitsItsTimeThoughCollected()
+		{
+			var delay = Utilities.Delay(500, CancellationToken.None);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.False(delay.Wait(250));
+			Assert.True(delay.Wait(5000));
 		}
 
 		[Fact]
@@ -84,6 +157,12 @@ namespace Xamarin.Tests
 			Assert.Equal(text, new StreamReader(unpacked, Encoding.UTF8).ReadToEnd());
 		}
 	
+		[Fact]
+		public void APingToNoServerAnswersNothing()
+		{
+			Assert.Empty(new WebPoster40().TestPing($"http://127.0.0.1:{StandIn.FreePort()}/api"));
+		}
+
 		// The first commit's debug-mode poster answers pings as its flags say.
 		[Fact]
 		public void TheNetworkIsActiveAfterAPongOnAnAllowedOrForcedNetwork()

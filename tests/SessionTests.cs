@@ -23,7 +23,7 @@ namespace Xamarin.Tests
 
 			Assert.False((bool)domain.GetData("before"));
 			Assert.True((bool)domain.GetData("after"));
-			Assert.Single(StandIn.Received("startkey"), line => line.EndsWith(" track r6: X-App-State {status=Started}"));
+			Assert.Single(StandIn.Received("startkey"), line => line.EndsWith(" track r1: X-App-State {status=Started}"));
 		}
 
 		[Fact]
@@ -53,7 +53,7 @@ namespace Xamarin.Tests
 
 			Assert.Equal(1, domain.GetData("journals"));
 			Assert.Contains((string[])domain.GetData("records"),
-				record => record.StartsWith("track(6): {\"Properties\": {\"color\": \"blue\"},\"TrackId\": \"Saved\""));
+				record => record.StartsWith("track(1): {\"Properties\": {\"color\": \"blue\"},\"TrackId\": \"Saved\""));
 		}
 
 		[Fact]
@@ -67,7 +67,7 @@ namespace Xamarin.Tests
 				Insights.PurgeAllPendingData().Wait();
 			});
 
-			Assert.Single(StandIn.Received("oncekey"), line => line.Contains(" track r6: Once "));
+			Assert.Single(StandIn.Received("oncekey"), line => line.Contains(" track r1: Once "));
 		}
 
 		[Fact]
@@ -100,7 +100,7 @@ namespace Xamarin.Tests
 			var received = StandIn.Received("terminatekey");
 			Thread.Sleep(6000);
 
-			Assert.EndsWith(" track r6: X-App-State {status=Terminated}", received.Last());
+			Assert.EndsWith(" track r1: X-App-State {status=Terminated}", received.Last());
 			Assert.Equal(received, StandIn.Received("terminatekey"));
 		}
 	}

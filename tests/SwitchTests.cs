@@ -37,9 +37,9 @@ namespace Xamarin.Tests
 				Insights.PurgeAllPendingData().Wait();
 			});
 			var received = StandIn.Received("switchkey");
-			Assert.Single(received, line => line.Contains(" track r6: Kept "));
+			Assert.Single(received, line => line.Contains(" track r1: Kept "));
 			Assert.DoesNotContain(received, line => line.Contains("Uncollected"));
-			Assert.Single(received, line => line.Contains(" device r9: ") && line.EndsWith(" Model=- CpuCount=- Locale=-"));
+			Assert.Single(received, line => line.Contains(" device r4: ") && line.EndsWith(" Model=- CpuCount=- Locale=-"));
 		}
 
 		[Fact]

@@ -24,7 +24,7 @@ namespace Xamarin.InsightsCore.Json
 
 		public override string ToString()
 		{
-			return (Width + Height).ToString();
+			return Width + "x" + Height;
 		}
 	}
 
