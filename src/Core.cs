@@ -6,6 +6,7 @@ using Xamarin.InsightsCore.Json;
 using Xamarin.InsightsCore.Resources;
 using Xamarin.InsightsCore.States;
 using System.Collections;
+using TrackStrings = Xamarin.InsightsCore.Resources.TrackStrings;
 
 namespace Xamarin.InsightsCore
 {
@@ -158,7 +159,7 @@ namespace Xamarin.InsightsCore
 			Xamarin.InsightsCore.Device.PlatformServices.LogDebug("Internal Exception Detected: " + exception);
 			this.WebApi.SubmitExceptionAndSave(exception,
 			                                   Insights.Severity.Error,
-			                                   "X-Unhandled-Exception")
+			                                   Strings.UnhandledExceptionNote)
 			    .Wait();
 		}
 		#endregion
@@ -242,7 +243,7 @@ namespace Xamarin.InsightsCore
 
 			this.SetupPlatformServices();
 
-			this.Track("X-App-State", "status", "Started");
+			this.Track(TrackStrings.AppState.Key, TrackStrings.AppState.Status, TrackStrings.AppState.Started);
 
 			MessageBus.AddListener(MessageBusEvent.SendDeviceInfo,
 				(name, data) => DeviceInfoCheck());
@@ -260,8 +261,8 @@ namespace Xamarin.InsightsCore
 			bool startupCrashFileFound = false;
 
 			// Cache calls use API key
-			String xamPendingCrash = GetResourceId("xamPendingCrashReport", this.apiKey, ".note");
-			String xamStartupCrash = GetResourceId("xamPendingStartupCrashReport", this.apiKey, ".note");
+			String xamPendingCrash = GetResourceId(Strings.PendingCrashReportsFileName, this.apiKey, ".note");
+			String xamStartupCrash = GetResourceId(Strings.PendingStartupCrashReportsFileName, this.apiKey, ".note");
 
 			foreach (var curpath in directoryListing)
 			{
@@ -331,29 +332,29 @@ namespace Xamarin.InsightsCore
 			switch(fuzzyNetworkState)
 			{
 				case FuzzyNetworkState.Unlimited:
-					generalStatus = "wifi";
+					generalStatus = TrackStrings.NetworkChange.StatusWifi;
 					break;
 
 				case FuzzyNetworkState.Limited:
-					generalStatus = "cellular";
+					generalStatus = TrackStrings.NetworkChange.StatusCellular;
 					break;
 
 				case FuzzyNetworkState.Expensive:
-					generalStatus = "roaming";
+					generalStatus = TrackStrings.NetworkChange.StatusRoaming;
 					break;
 
 				default:
-					generalStatus = "unavailable";
+					generalStatus = TrackStrings.NetworkChange.StatusUnknown;
 					break;
 			}
 
 			var data = new Dictionary<string, string>()
 			{
-				{"genericStatus", generalStatus},
-				{"detailedStatus", fuzzyNetworkChangeEventArgs.DetailedNetworkType},
+				{TrackStrings.NetworkChange.Status, generalStatus},
+				{TrackStrings.NetworkChange.DetailedStatus, fuzzyNetworkChangeEventArgs.DetailedNetworkType},
 			};
 
-			this.Track("X-Network-Change", data);
+			this.Track(TrackStrings.NetworkChange.Key, data);
 			this.GetLatestJournalAndQueueCommunication();
 		}
 
@@ -595,7 +596,7 @@ namespace Xamarin.InsightsCore
 
 			try
 			{
-				this.WebApi.SubmitException(exception, warningLevel, "X-Handled-Exception");
+				this.WebApi.SubmitException(exception, warningLevel, Strings.HandledExceptionNote);
 			}
 			catch (Exception ex)
 			{
@@ -702,8 +703,8 @@ namespace Xamarin.InsightsCore
 		{
 			try
 			{
-				string status = backgroundState ? "Background" : "Resumed";
-				this.Track("X-App-State", "status", status);
+				string status = backgroundState ? TrackStrings.AppState.Backgrounded : TrackStrings.AppState.Resumed;
+				this.Track(TrackStrings.AppState.Key, TrackStrings.AppState.Status, status);
 			}
 			catch (Exception ex)
 			{
@@ -726,7 +727,7 @@ namespace Xamarin.InsightsCore
 
 			try
 			{
-				this.Track("X-App-State", "status", "Terminated");
+				this.Track(TrackStrings.AppState.Key, TrackStrings.AppState.Status, TrackStrings.AppState.Terminated);
 				this.WebApi.Save().Wait();
 			}
 			catch (Exception ex)
@@ -781,14 +782,14 @@ namespace Xamarin.InsightsCore
 
 			bool startupCrash = Utilities.GetMillisecondsSinceEpoch() - this.startupTime < queueWaitTime;
 
-			string resourceId = startupCrash ? "xamPendingStartupCrashReport" : "xamPendingCrashReport";
+			string resourceId = startupCrash ? Strings.PendingStartupCrashReportsFileName : Strings.PendingCrashReportsFileName;
 
 			// signal to next load we had a crash
 			IOWriter.WriteDiskImage(GetResourceId(resourceId, this.apiKey, ".note"), "");
 
 			// track the event
-			this.Track("X-App-State", "status", "Crashed");
-			this.WebApi.SubmitException(exception, Insights.Severity.Error, "X-Unhandled-Exception");
+			this.Track(TrackStrings.AppState.Key, TrackStrings.AppState.Status, TrackStrings.AppState.Crashed);
+			this.WebApi.SubmitException(exception, Insights.Severity.Error, Strings.UnhandledExceptionNote);
 			this.WebApi.Save().Wait();
 		}
 

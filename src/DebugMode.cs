@@ -2,6 +2,7 @@ using System;
 using Xamarin.InsightsCore.Json;
 using System.Collections.Generic;
 using System.Collections;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore
 {
@@ -47,11 +48,11 @@ namespace Xamarin.InsightsCore
 			var headers = new Dictionary<string, string>();
 			if (ShouldReturnPingTrue)
 			{
-				headers["X-Pong"] = "";
+				headers[Strings.PingOkayReply] = "";
 			}
 			if (ShouldReturnNewDeviceInfoRequest)
 			{
-				headers["X-Request-DeviceInfo"] = "";
+				headers[Strings.PingRequestDeviceInfoReply] = "";
 			}
 			return headers;
 		}

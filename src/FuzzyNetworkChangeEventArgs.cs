@@ -1,6 +1,7 @@
 using System;
 
 using Xamarin.InsightsCore.States;
+using Xamarin.InsightsCore.Resources.TrackStrings;
 
 namespace Xamarin.InsightsCore
 {
@@ -15,19 +16,19 @@ namespace Xamarin.InsightsCore
 
 			switch (state) {
 			case FuzzyNetworkState.Unlimited:
-				DetailedNetworkType = "wifi";
+				DetailedNetworkType = NetworkChange.StatusWifi;
 				break;
 
 			case FuzzyNetworkState.Limited:
-				DetailedNetworkType = "cellular";
+				DetailedNetworkType = NetworkChange.StatusCellular;
 				break;
 
 			case FuzzyNetworkState.Expensive:
-				DetailedNetworkType = "roaming";
+				DetailedNetworkType = NetworkChange.StatusRoaming;
 				break;
 
 			default:
-				DetailedNetworkType = "unavailable";
+				DetailedNetworkType = NetworkChange.StatusUnknown;
 				break;
 			}
 		}

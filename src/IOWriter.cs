@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Text;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore
 {
@@ -101,7 +102,7 @@ namespace Xamarin.InsightsCore
 				var returnValue = new List<ApiBlob> ();
 				string fileContents = ReadDiskImage (fileName);
 
-				var regex = new Regex (@"\s*{(?:(?:\s*""(a|A)piRevision"":\s?(?<apiRevision>\d+),?)|(?:\s*""(d|D)ataString"":\s?""(?<dataString>(?:[^""\\]|\\.)*)"",?)|(?:\s*""(e|E)ndpoint"":\s?""(?<endpoint>.*?)"",?)|(?:\s*""getType"":\s?""(?<getType>.*?)"",?))+\s*}");
+				var regex = new Regex (Strings.JournalDeSerializeMatcher);
 
 				MatchCollection matches = regex.Matches (fileContents);
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.InsightsCore;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore
 {
@@ -27,11 +28,11 @@ namespace Xamarin.InsightsCore
 						{
 							switch (blob.Endpoint)
 							{
-								case "crash":
+								case Api.Crash:
 									newSize = newSize + 1024 * 5; // 5k: we never guess higher than 5 for crashes
 									break;
 
-								case "crashblob":
+								case Api.CrashBlob:
 									newSize = newSize + 1024 * 512; // we allow for 512kb of crash logs
 									break;
 
@@ -142,7 +143,7 @@ namespace Xamarin.InsightsCore
 		}
 
 		public Journal(string apikey)
-			: this(apikey, "XamarinInsightsJournalv2-{0}-{1}-{2}.json.gz", Utilities.GetUnixTimestamp(), GenerateRandomString())
+			: this(apikey, Strings.JournalFilename, Utilities.GetUnixTimestamp(), GenerateRandomString())
 		{
 		}
 
@@ -158,7 +159,7 @@ namespace Xamarin.InsightsCore
 		internal void SetJournalName(int timestamp, string apiKey, string uniqueKey = null)
 		{
 			if(uniqueKey == null) uniqueKey = GenerateRandomString();
-			JournalName = string.Format("XamarinInsightsJournalv2-{0}-{1}-{2}.json.gz", timestamp, apiKey, uniqueKey);
+			JournalName = string.Format(Strings.JournalFilename, timestamp, apiKey, uniqueKey);
 		}
 
 		internal static String GenerateRandomString()

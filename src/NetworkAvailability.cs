@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Xamarin.InsightsCore.States;
 using Xamarin.InsightsCore;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore
 {
@@ -154,7 +155,7 @@ namespace Xamarin.InsightsCore
 				try
 				{
 					headers = ClientPoster.TestPing(apiHost);
-					testCommunicationResult = headers.ContainsKey("X-Pong");
+					testCommunicationResult = headers.ContainsKey(Strings.PingOkayReply);
 				}
 				catch (Exception)
 				{
@@ -166,7 +167,7 @@ namespace Xamarin.InsightsCore
 					Monitor.Exit(lockObj);
 				}
 
-				if (headers != null && headers.ContainsKey("X-Request-DeviceInfo"))
+				if (headers != null && headers.ContainsKey(Strings.PingRequestDeviceInfoReply))
 					MessageBus.FireEvent(MessageBusEvent.SendDeviceInfo);
 
                 if(IsActive)

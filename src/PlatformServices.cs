@@ -47,16 +47,16 @@ namespace Xamarin.InsightsCore
             {
                 if (nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 {
-                    current = nic.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? "wifi" : "wired";
+                    current = nic.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? Network.Wifi : Network.Wired;
 
                     if (returnValue == "")
                     {
                         returnValue = current;
                     }
 
-                    if (returnValue == "wifi" && current == "wired")
+                    if (returnValue == Network.Wifi && current == Network.Wired)
                     {
-                        returnValue = ("wired");
+                        returnValue = Network.Wired;
                     }
                 }
 
@@ -384,7 +384,7 @@ namespace Xamarin.InsightsCore
             {
                 Backgrounded = false,
                 MemoryUse = memoryUse,
-                Orientation = "unknown"
+                Orientation = States.Orientation.Unknown
             };
         }
 
@@ -419,11 +419,11 @@ namespace Xamarin.InsightsCore
             {
                 BatteryLevel = 100.0f, 
                 Charging = false, 
-                DeviceOrientation = "unknown", 
+                DeviceOrientation = States.Orientation.Unknown, 
                 FreeSpace = freeSpace, 
                 MemoryUse = memoryUse, 
                 MobileOperator = "", 
-                NetworkState = "unknown",
+                NetworkState = Network.Unknown,
                 TotalMemory = PlatformServices.GetTotalMemory()
             };
         }

@@ -6,6 +6,7 @@ using System.Collections;
 using System;
 using System.Collections.Generic;
 using Xamarin.InsightsCore;
+using Xamarin.InsightsCore.Resources.TrackStrings;
 
 namespace Xamarin.InsightsCore
 {
@@ -85,7 +86,7 @@ namespace Xamarin.InsightsCore
         {
 			timer.Stop ();
 			Device.Core.SanatizeTrackData (ref dataStore);
-			dataStore ["X-Xamarin-Duration"] = timer.ElapsedMilliseconds.ToString();
+			dataStore [TrackTime.Key] = timer.ElapsedMilliseconds.ToString();
 
 			if (finished)
 				throw new TrackAlreadyFired();

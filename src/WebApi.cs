@@ -15,6 +15,7 @@ using System.Threading;
 using System.Collections;
 using Xamarin.InsightsCore.States;
 using Xamarin.InsightsCore;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore
 {
@@ -72,19 +73,19 @@ namespace Xamarin.InsightsCore
 		{
 			Device.PlatformServices.LogDebug (deviceInfo.ToString());
 
-			CacheApi ("device", deviceInfo.ApiRevision, deviceInfo);
+			CacheApi (Api.Device, deviceInfo.ApiRevision, deviceInfo);
 		}
 
 		public void SubmitException(Exception exception, Insights.Severity warningLevel, string Source = "")
 		{
-			if (Source == "X-Unhandled-Exception") {
+			if (Source == Strings.UnhandledExceptionNote) {
 				Device.PlatformServices.LogWarning ("Unhandled exception: " + exception.ToString());
 			}
 
 			var rawException = RawException.GetRawException (LinkedIdentity, exception, warningLevel);
 			rawException.Source = Source;
 			
-			CacheApi ("crash", rawException.ApiRevision, rawException);
+			CacheApi (Api.Crash, rawException.ApiRevision, rawException);
 		}
 
 		/// <summary>
@@ -93,21 +94,21 @@ namespace Xamarin.InsightsCore
 		/// </summary>
 		public Task SubmitExceptionAndSave(Exception exception, Insights.Severity warningLevel, string Source = "")
 		{
-			if (Source == "X-Unhandled-Exception") {
+			if (Source == Strings.UnhandledExceptionNote) {
 				Device.PlatformServices.LogWarning ("Unhandled exception: " + exception.ToString());
 			}
 
 			var rawException = RawException.GetRawException (LinkedIdentity, exception, warningLevel);
 			rawException.Source = Source;
 			
-			return CacheApi ("crash", rawException.ApiRevision, rawException).ContinueWith (task => Save ());
+			return CacheApi (Api.Crash, rawException.ApiRevision, rawException).ContinueWith (task => Save ());
 		}
 
 		public void SubmitCrashBlob(byte[] blob, string type)
 		{
 			var crashBlob = new CrashBlob (LinkedIdentity, blob, type);
 
-			CacheApi ("crashblob", crashBlob.ApiRevision, crashBlob);
+			CacheApi (Api.CrashBlob, crashBlob.ApiRevision, crashBlob);
 		}
 
 		public void SubmitIdentifyInformation(string uid, string key, string value)
@@ -121,14 +122,14 @@ namespace Xamarin.InsightsCore
 		{
 			var identity = new Identity (uid, data);
 
-			CacheApi ("identity", identity.ApiRevision, identity);
+			CacheApi (Api.Identity, identity.ApiRevision, identity);
 		}
 
 		public void SubmitTrackInformation(string trackIdentifier, IDictionary<string, string> trackTable)
 		{
 			var track = new Track (LinkedIdentity, trackIdentifier, trackTable);
 
-			CacheApi ("track", track.ApiRevision, track);
+			CacheApi (Api.Track, track.ApiRevision, track);
 		}
 
 		public Task Save()
@@ -156,11 +157,11 @@ namespace Xamarin.InsightsCore
 			try {
 				lock (journalLock) {
 					// Rotation needs all three conditions: the journal was not stamped in this same
-					// second, it holds entries, and its estimated size is at least 262144 bytes (256
-					// KiB). The old journal is then closed on a background task, which the caller gets
+					// second, it holds entries, and its estimated size is at least Numbers.MaxJournalSize
+					// (256 KiB). The old journal is then closed on a background task, which the caller gets
 					// back.
 					if (journal.Timestamp != Utilities.GetUnixTimestamp () && journal.Count > 0
-					    && journal.ApproximateJournalSizeInBytes >= 262144) {
+					    && journal.ApproximateJournalSizeInBytes >= Numbers.MaxJournalSize) {
 						var oldJournal = journal;
 						journal = new Journal (apiKey);
 						deferredSave = Task.Factory.StartNew (() => oldJournal.Close ());

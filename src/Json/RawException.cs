@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Xamarin.InsightsCore.Resources;
 
 namespace Xamarin.InsightsCore.Json
 {
@@ -69,7 +70,7 @@ namespace Xamarin.InsightsCore.Json
 			{
 				var gatheredData = Device.PlatformServices.GetExceptionProcessor().GatherExtraDataForException(BaseException);
 
-				gatheredData["X-Exception-LogCat"] = Device.PlatformServices.SystemLogs();
+				gatheredData[Strings.ExceptionLogCat] = Device.PlatformServices.SystemLogs();
 				
 				return gatheredData;
 			}
