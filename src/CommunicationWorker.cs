@@ -141,10 +141,8 @@ namespace Xamarin.InsightsCore
 		{
 			if (this.communicationQueued)
 			{
-				CommunicationResult result =
-					CommunicationResult.Failure(new Exception("Communication already queued."), upstreamedData);
-
-				return Utilities.GetCompletedTask(result);
+				return Utilities.GetCompletedTask(
+					CommunicationResult.Failure(new Exception("Communication already queued."), upstreamedData));
 			}
 
 			this.communicationQueued = true;

@@ -17,8 +17,7 @@ namespace Xamarin.InsightsCore
         {
             // Maps the library's CompressionMode onto the framework's, so any value other than
             // Compress means decompress.
-            System.IO.Stream compressionStream = new System.IO.Compression.GZipStream(stream, mode == CompressionMode.Compress ? System.IO.Compression.CompressionMode.Compress : System.IO.Compression.CompressionMode.Decompress);
-            return compressionStream;
+            return new System.IO.Compression.GZipStream(stream, mode == CompressionMode.Compress ? System.IO.Compression.CompressionMode.Compress : System.IO.Compression.CompressionMode.Decompress);
         }
 
         /// <summary>

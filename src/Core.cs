@@ -83,7 +83,7 @@ namespace Xamarin.InsightsCore
 
 		#region Flags
 		/// <summary>
-		/// Gets or sets a value indicating whether this <see cref="Xamarin.InsightsCore.Xamarin.InsightsCore.Insights"/> forces data communication.
+		/// Gets or sets a value indicating whether this <see cref="Xamarin.Insights"/> forces data communication.
 		/// </summary>
 		/// <value><c>true</c> if force data communication; otherwise, <c>false</c>.</value>
 		public bool ForceDataCommunication
@@ -99,7 +99,7 @@ namespace Xamarin.InsightsCore
 		}
 
 		/// <summary>
-		/// Gets or sets a value indicating whether this <see cref="Xamarin.InsightsCore.Insights"/> disables analytics.
+		/// Gets or sets a value indicating whether this <see cref="Xamarin.Insights"/> disables analytics.
 		/// </summary>
 		/// <value><c>true</c> if disable analytics; otherwise, <c>false</c>.</value>
 		public bool DisableCollection
@@ -112,7 +112,7 @@ namespace Xamarin.InsightsCore
 		}
 
 		/// <summary>
-		/// Gets or sets a value indicating whether this <see cref="T:Xamarin.InsightsCore.Insights"/> disable data communication.
+		/// Gets or sets a value indicating whether this <see cref="T:Xamarin.Insights"/> disable data communication.
 		/// </summary>
 		/// <value><c>true</c> if disable data communication; otherwise, <c>false</c>.</value>
 		public bool DisableDataCommunication
@@ -369,11 +369,9 @@ namespace Xamarin.InsightsCore
 			{
 				return;
 			}
-			var blob = args.Blob;
-			var type = args.BlobType;
 			try
 			{
-				this.WebApi.SubmitCrashBlob(blob, type);
+				this.WebApi.SubmitCrashBlob(args.Blob, args.BlobType);
 			}
 			catch (Exception ex)
 			{
@@ -535,8 +533,7 @@ namespace Xamarin.InsightsCore
 		{
 			if (this.DoChecks())
 			{
-				var trackHandle = new TrackHandle(uid, table, null);
-				return trackHandle;
+				return new TrackHandle(uid, table, null);
 			}
 
 			if (String.IsNullOrWhiteSpace(uid))
@@ -802,8 +799,7 @@ namespace Xamarin.InsightsCore
 			// only do unhandled crash once per launch, we don't know the state of the app when we crash
 			Device.PlatformServices.UnhandledException -= this.PlatformServicesOnUnhandledException;
 
-			var ex = portableUnhandledExceptionEventArgs.Exception;
-			OnUnhandledException(ex);
+			OnUnhandledException(portableUnhandledExceptionEventArgs.Exception);
 		}
 
 		private void TaskSchedulerOnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs unobservedTaskExceptionEventArgs)

@@ -12,8 +12,7 @@ namespace Xamarin.InsightsCore
 	{
 		public string GetStackTrace(Exception exception)
 		{
-			string ret = exception.StackTrace;
-			return ret;
+			return exception.StackTrace;
 		}
 
 		public IDictionary GatherExtraDataForException(Exception exception)

@@ -35,12 +35,8 @@ namespace Xamarin.InsightsCore
 					return core;
 
 				lock (SyncRoot) {
-					Core value = core;
-
-					if (value == null)
-						value = new Core ();
-
-					core = value;
+					if (core == null)
+						core = new Core ();
 				}
 
 				return core;

@@ -9,7 +9,7 @@ namespace Xamarin.InsightsCore
 	internal sealed class Journal : Queue<ApiBlob>
 	{
 		// A queue must be enqueued and dequeued in order for messages to have sequential order when sent to the server
-		SavedEventHandler saved;
+		public event SavedEventHandler SavedJournal;
 
 		public string JournalName;
 		public int Timestamp;
@@ -70,35 +70,9 @@ namespace Xamarin.InsightsCore
 			}
 		}
 
-		public event SavedEventHandler SavedJournal
-		{
-			add
-			{
-				SavedEventHandler handler = this.saved;
-				SavedEventHandler handler2;
-				do
-				{
-					handler2 = handler;
-					SavedEventHandler handler3 = (SavedEventHandler) System.Delegate.Combine(handler2, value);
-					handler = System.Threading.Interlocked.CompareExchange<SavedEventHandler>(ref this.saved, handler3, handler2);
-				} while (handler != handler2);
-			}
-			remove
-			{
-				SavedEventHandler handler = this.saved;
-				SavedEventHandler handler2;
-				do
-				{
-					handler2 = handler;
-					SavedEventHandler handler3 = (SavedEventHandler) System.Delegate.Remove(handler2, value);
-					handler = System.Threading.Interlocked.CompareExchange<SavedEventHandler>(ref this.saved, handler3, handler2);
-				} while (handler != handler2);
-			}
-		}
-
 		private void OnSavedJournal()
 		{
-			var handler = this.saved;
+			var handler = this.SavedJournal;
 			if (handler != null)
 			{
 				handler(this);

@@ -125,9 +125,9 @@ namespace Xamarin.InsightsCore
 		public void EmitNetworkChangedEvent ()
 		{
             string networkInterface = GetNetworkType();
-			var nowork = NetworkChanged;
-			if (nowork != null)
-				nowork(this, new FuzzyNetworkChangeEventArgs(global::Xamarin.InsightsCore.States.FuzzyNetworkState.Unlimited, networkInterface));
+			var handler = NetworkChanged;
+			if (handler != null)
+				handler(this, new FuzzyNetworkChangeEventArgs(FuzzyNetworkState.Unlimited, networkInterface));
 		}
         /// <summary>
         /// This can be used to force a client to unhandled exceptions
@@ -408,8 +408,7 @@ namespace Xamarin.InsightsCore
             long memoryUse = 0;
             try
             {
-                var proc = Process.GetCurrentProcess();
-                memoryUse = proc.WorkingSet64;
+                memoryUse = Process.GetCurrentProcess().WorkingSet64;
             }
             catch (Exception)
             {

@@ -97,8 +97,7 @@ namespace Xamarin.InsightsCore
 				return;
 
 			try {
-            	var arg = new TrackHandleReadyEventArgs (identifier, dataStore);
-				finishedEvent (this, arg);
+				finishedEvent (this, new TrackHandleReadyEventArgs (identifier, dataStore));
 			} catch (Exception) {
 			}
         }

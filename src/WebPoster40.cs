@@ -25,9 +25,9 @@ namespace Xamarin.InsightsCore
 						request.BeginGetRequestStream,
 						result =>
 						{
-							using (var randomStream = request.EndGetRequestStream(result))
+							using (var requestStream = request.EndGetRequestStream(result))
 							{
-								WriteStringToStream(randomStream, json, compressionType);
+								WriteStringToStream(requestStream, json, compressionType);
 							}
 						}, TaskCreationOptions.None);
 					getRequeststreamTask.Wait();
@@ -104,16 +104,13 @@ namespace Xamarin.InsightsCore
 			switch (compressionType)
 			{
 				case WebPosterCompression.None:
-					var utfEncoding = new UTF8Encoding();
-					var bytes = utfEncoding.GetBytes(content);
+					var bytes = new UTF8Encoding().GetBytes(content);
 					stream.Write(bytes, 0, bytes.Length);
 					stream.Flush();
 					break;
 				case WebPosterCompression.GZip:
-					var utf8 = Encoding.UTF8;
-					var data = utf8.GetBytes(content);
-					var wrappingStream = Device.PlatformServices.GetCompressedStream(stream, CompressionMode.Compress);
-					using (wrappingStream)
+					var data = Encoding.UTF8.GetBytes(content);
+					using (var wrappingStream = Device.PlatformServices.GetCompressedStream(stream, CompressionMode.Compress))
 					{
 						wrappingStream.Write(data, 0, data.Length);
 					}

@@ -1,5 +1,4 @@
 using System;
-using Xamarin.InsightsCore.Attributes;
 
 namespace Xamarin.InsightsCore.Attributes
 {
